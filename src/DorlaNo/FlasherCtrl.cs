@@ -37,10 +37,10 @@ namespace DorlaNo
         public bool JudgKernelFormat(byte[] fileData)
         {
             bool JudgResult = false;
-            // fileData must hold at least two bytes. The image is accepted when its first two
-            // bytes render as AA08 and its last two as 0000.
-            string start = FileOperation.ConvertByteToString(new byte[] { fileData[0], fileData[1] });
-            string end = FileOperation.ConvertByteToString(new byte[] { fileData[fileData.Length - 2], fileData[fileData.Length - 1] });
+            // fileData must hold at least two bytes. Each byte renders as two upper-case hex digits;
+            // the image is accepted when its first two bytes render as AA08 and its last two as 0000.
+            string start = fileData[0].ToString("X2") + fileData[1].ToString("X2");
+            string end = fileData[fileData.Length - 2].ToString("X2") + fileData[fileData.Length - 1].ToString("X2");
             if (start.Contains("AA08")
                 && end.Contains("0000"))
             {
@@ -99,22 +99,21 @@ namespace DorlaNo
         /// <param name="data">数据</param>
         public void DownLoadBinFile(byte[] data)
         {
-            // Only whole 128-byte blocks are sent. Bytes past the last full block are not
-            // transmitted.
+            // Blocks of 128 bytes are sent; the last block holds what is left.
             int num = 128;
             int offset = 0;
 
             try
             {
                 //每次下载数据数
-                int cnt = data.Length / num;
+                int cnt = (data.Length + num - 1) / num;
                 for (int i = 0; i < cnt; i++)
                 {
                     // A stop takes effect only between blocks. A block already started always runs
                     // to completion or to its first failure.
                     if (stopRun) return;
 
-                    SendUserData(num, data, offset);
+                    SendUserData(Math.Min(num, data.Length - offset), data, offset);
                     offset += num;
                     if (updatePrgBar != null)
                     {
@@ -164,7 +163,7 @@ namespace DorlaNo
                 {
                     if (byteNum != 0)
                     {
-                        perNum = (byte)(byteNum - 1);
+                        perNum = byteNum;
                     }
                 }
 
@@ -176,10 +175,10 @@ namespace DorlaNo
                     throw new Exception("WriteFileFail");
                 }
 
-                offset += perNum + 1;   //下一次偏移地址
+                offset += perNum;   //下一次偏移地址
                 // The next address moves forward by the same amount as offset, so file position
                 // and flash address stay in step.
-                nowAdd = AddressUpdate(nowAdd, perNum + 1);
+                nowAdd = AddressUpdate(nowAdd, perNum);
             }
         }
 
