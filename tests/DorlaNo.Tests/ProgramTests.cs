@@ -40,12 +40,19 @@ namespace DorlaNo.Tests
             File.WriteAllBytes(kernel, new byte[] { 0xAA, 0x09, 0x00, 0x00 });
             TestBoard.Start(out string link, out _);
             StringWriter error = new StringWriter();
+            TextWriter standardError = System.Console.Error;
             System.Console.SetError(error);
-
-            Assert.NotEqual(0, Program.Main(new[] { "-p", Path.Combine(TestBoard.Dir, "none"), "-k", kernel, "-a", kernel }));
-            Assert.Contains("Could not open port", error.ToString());
-            Assert.NotEqual(0, Program.Main(new[] { "-p", link, "-k", kernel, "-a", kernel }));
-            Assert.Contains("Kernel format is not supported", error.ToString());
+            try
+            {
+                Assert.NotEqual(0, Program.Main(new[] { "-p", Path.Combine(TestBoard.Dir, "none"), "-k", kernel, "-a", kernel }));
+                Assert.Contains("Could not open port", error.ToString());
+                Assert.NotEqual(0, Program.Main(new[] { "-p", link, "-k", kernel, "-a", kernel }));
+                Assert.Contains("Kernel format is not supported", error.ToString());
+            }
+            finally
+            {
+                System.Console.SetError(standardError);
+            }
         }
     }
 }

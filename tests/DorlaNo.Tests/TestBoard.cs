@@ -17,7 +17,7 @@ namespace DorlaNo.Tests
         public static string Dir = Directory.CreateTempSubdirectory("dorlano").FullName;
 
         /// <summary>
-        /// 最短的引导映像：key AA 08、保留字、入口地址、大小 0 结束，共 24 字节
+        /// 引导映像：key AA 08、保留字、入口地址，一个 words 个字的块（words 为 0 时没有块，共 24 字节），大小 0 结束
         /// </summary>
         public static byte[] Kernel(int words)
         {
