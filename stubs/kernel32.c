@@ -8,7 +8,7 @@
 #include <unistd.h>
 
 /* 以读写方式打开文件；打不开，或另一个打开的句柄锁着它（.NET 的 FileStream 持有共享 flock）时返回 -1 */
-intptr_t _lopen(const char *path, int mode)
+int _lopen(const char *path, int mode)
 {
     int fd = open(path, O_RDWR);
     (void)mode;

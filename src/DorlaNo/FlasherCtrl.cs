@@ -113,7 +113,10 @@ namespace DorlaNo
                     // to completion or to its first failure.
                     if (stopRun) return;
 
-                    SendUserData(Math.Min(num, data.Length - offset), data, offset);
+                    if (!SendUserData(Math.Min(num, data.Length - offset), data, offset))
+                    {
+                        throw new Exception("Error with echoback");
+                    }
                     offset += num;
                     if (updatePrgBar != null)
                     {
@@ -339,7 +342,7 @@ namespace DorlaNo
         /// <returns></returns>
         private bool SendUserHexData(byte num, byte[] data, int offset)
         {
-            bool result = false;
+            bool result = true;
             // The frame is one count byte (bytes minus one), num + 1 data bytes and one checksum
             // byte. So num = 15 gives 18 bytes.
             byte[] sendData = new byte[num + 3];  //除去最先发送的num，发送字节数+校验值 = num+3
@@ -362,9 +365,8 @@ namespace DorlaNo
                 {
                     byte[] send = new byte[1] { sendData[i] };
                     rS232.SendData("Data", send);
-                    // An ACK is read after every byte, but each read overwrites result. Only the
-                    // ACK to the last byte decides the return value.
-                    result = GetAckResult();
+                    // An ACK is read after every byte; any NACK makes the return value false.
+                    result &= GetAckResult();
                 }
             }
             catch
@@ -381,7 +383,7 @@ namespace DorlaNo
         /// <returns></returns>
         private bool SendRequest(byte order)
         {
-            bool writeResult = false;
+            bool writeResult = true;
             // Each command byte goes out followed by its complement, so 0x31 is sent as 0x31 then
             // 0xCE. Each of the two bytes waits for its own reply.
             byte[] newOrder = new byte[2] { order, (byte)~order };    //写指令取反
@@ -391,7 +393,7 @@ namespace DorlaNo
                 {
                     byte[] send = new byte[1] { newOrder[i] };
                     rS232.SendData("Order", send);
-                    writeResult = GetAckResult();
+                    writeResult &= GetAckResult();
                 }
             }
             catch
@@ -444,7 +446,7 @@ namespace DorlaNo
         private bool SendAddress(byte[] add)
         {
 
-            bool writeResult = false;
+            bool writeResult = true;
             byte[] newAdd = new byte[add.Length + 1];  //地址4bytes+校验值1byte = 5bytes
             try
             {
@@ -461,7 +463,7 @@ namespace DorlaNo
                 {
                     byte[] send = new byte[1] { newAdd[i] };
                     rS232.SendData("Data", send);
-                    writeResult = GetAckResult();
+                    writeResult &= GetAckResult();
                 }
             }
             catch

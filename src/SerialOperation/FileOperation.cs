@@ -14,10 +14,10 @@ namespace SerialOperation
     {
         private const int OF_READWRITE = 2;
         private const int OF_SHARE_DENY_NONE = 0x40;
-        private static readonly IntPtr HFILE_ERROR = new IntPtr(-1);
+        private const int HFILE_ERROR = -1;
 
         [DllImport("kernel32.dll")]
-        private static extern IntPtr _lopen(string lpPathName, int iReadWrite);
+        private static extern int _lopen(string lpPathName, int iReadWrite);
 
         [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr hObject);
@@ -34,7 +34,7 @@ namespace SerialOperation
             try
             {
                 //打开文件
-                fs = new FileStream(fileName, FileMode.Open);
+                fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 //文件为空则弹出提示
                 if (fs.Length == 0)
                 {
@@ -76,8 +76,11 @@ namespace SerialOperation
                         baseAdd = Convert.ToInt32(lineStr.Substring(lineStr.Length - 6, 4), 16) << 16; //有些烧录文件里没有(9, 2) + lineStr.Substring(11, 2)，因此直接从文件末尾位数-6计算，转为10进制，左移16位
                     }
                     byte oneLineDataCount = 0;
-                    while ((lineStr = sr.ReadLine()) != null)
+                    //首行不是04记录时，循环从首行开始
+                    string nextLine = lineStr.Substring(7, 2) == "04" ? null : lineStr;
+                    while ((lineStr = nextLine ?? sr.ReadLine()) != null)
                     {
+                        nextLine = null;
                         if (!FileFormatJudge(lineStr))
                         {
                             sr.Close();
@@ -199,9 +202,8 @@ namespace SerialOperation
             string readStr = string.Empty;
             for (int i = 0; i < readData.Length; i++)
             {
-                // The "x" format drops leading zeros, so each byte gives one or two characters.
-                // For example, 0x0A becomes "a".
-                readStr = readStr + readData[i].ToString("x");
+                // Each byte gives two lower-case hex digits. For example, 0x0A becomes "0a".
+                readStr = readStr + readData[i].ToString("x2");
             }
             return readStr.Trim();
         }
@@ -373,10 +375,10 @@ namespace SerialOperation
                 return -1;
             else
             {
-                IntPtr vHandle = _lopen(fileName, OF_READWRITE | OF_SHARE_DENY_NONE);
+                int vHandle = _lopen(fileName, OF_READWRITE | OF_SHARE_DENY_NONE);
                 if (vHandle == HFILE_ERROR)
                     return 1;
-                CloseHandle(vHandle);
+                CloseHandle(new IntPtr(vHandle));
                 return 0;
             }
         }

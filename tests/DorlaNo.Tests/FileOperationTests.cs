@@ -33,6 +33,12 @@ namespace DorlaNo.Tests
 
             Assert.Equal(new byte[] { 0x08, 0x00, 0xFF, 0xF8 }, startAdd);
             Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44, 0xFF, 0xFF, 0x55, 0x66, 0xFF, 0xFF, 0x77, 0x88, 0x99, 0xFF, 0xFF, 0xFF }, data);
+
+            //首行就是数据记录：没有 04 记录，高 16 位为 0
+            string plain = Write("plain.hex", ":0400100011223344AE", ":00000001FF");
+            startAdd = new byte[4];
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, fileOperation.ReadFile(plain, startAdd));
+            Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x10 }, startAdd);
         }
 
         [Fact]

@@ -29,11 +29,14 @@ namespace DorlaNo.Tests
             ctrl.updatePrgBar = (current, total) => progress.Add(current + "/" + total);
 
             ctrl.DownLoadBinFile(image);
+            //板子已在 flash 内核里，回的是 ACK 而不是回显
+            System.Exception wrongEcho = Assert.ThrowsAny<System.Exception>(() => ctrl.DownLoadBinFile(new byte[] { 0x00 }));
             rS232.ClosePort();
 
             Assert.Equal(image, board.Kernel);
             Assert.Equal("flash", board.Stage);
             Assert.Equal(new[] { "1/2", "2/2" }, progress);
+            Assert.StartsWith("WriteFileFail", wrongEcho.Message);
         }
 
         [Fact]
