@@ -175,16 +175,15 @@ namespace SerialOperation
                 //本地文件绝对路径
                 string readStr = ConvertByteToString(readData);
                 // Breaks the hex text into lines of 32 characters.
-                string formateStr = System.Text.RegularExpressions.Regex.Replace(readStr, "(.{" + "32" + "})", "$1" + Environment.NewLine);
+                string formateStr = System.Text.RegularExpressions.Regex.Replace(readStr, "(.{32})", "$1" + Environment.NewLine);
                 string filelocalDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "日志", "hex解析" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
                 if (!File.Exists(filelocalDir))
                 {
                     File.Create(filelocalDir).Dispose();
                 }
-                string s = formateStr;
                 using (FileStream fs = new FileStream(filelocalDir, FileMode.Create, FileAccess.Write))
                 {
-                    byte[] data = Encoding.Default.GetBytes(s);
+                    byte[] data = Encoding.Default.GetBytes(formateStr);
                     fs.Write(data, 0, data.Length);
                 }
             }

@@ -24,7 +24,7 @@ namespace SerialOperation
                 // applied.
                 if (serialPort.IsOpen)//串口若被打开则关闭
                     serialPort.Close();
-                serialPort.PortName = portName.ToString();
+                serialPort.PortName = portName;
                 serialPort.BaudRate = int.Parse(baudRate);
                 serialPort.DataBits = 8;
                 serialPort.StopBits = StopBits.One;
